@@ -285,6 +285,10 @@ namespace MusicPlayer.MusicPlayer
         /// </summary>
         public void Resume()
         {
+            if (NowPlayerStatus == PlayerStatus.Pause)
+            {
+                this.play();
+            }
         }
 
         /// <summary>
