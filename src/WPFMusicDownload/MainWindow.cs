@@ -150,9 +150,9 @@ namespace WPFMusicDownload
 
             editor.PutBoolean("breakOrMinWindow", breakOrMinWindow);
            
-            if(playerState==PlayerState.Pause||playerState==PlayerState.Play)
+            if(player.GetPlayerStatus==PlayerStatus.Pause||player.GetPlayerStatus==PlayerStatus.Play)
             {
-                editor.PutInt32("nowplayingIndex", nowplayingIndex);
+                editor.PutInt32("nowplayingIndex", player.GetNowPlayIndex);
                 editor.PutDouble("pausePosition", musicSlider.Value);
             }
             try
@@ -913,13 +913,20 @@ namespace WPFMusicDownload
             foreach (SongResult song in RecentlyMusicList)
             {
                 MusicPlayList.Add(song);
-                MusicPlayer.MusicPlayer.MusicModel model = new MusicPlayer.MusicPlayer.MusicModel();
-                model.SongLink = song.FilePath;
-                model.SongType = 0;
-                player.Add(model);
+                player.Add(ToMusicModel(song));
             }
             musicPlaydataGrid.Items.Refresh();
             player.StartPlay(-1);
+        }
+
+        /// <summary>
+        /// The player's model of a listed song, as LoadApplicationSettings builds it from PlayType.
+        /// </summary>
+        private MusicModel ToMusicModel(SongResult song)
+        {
+            if (song.PlayType == 0)
+                return new MusicModel { SongLink = song.SongLink, SongType = 1 };
+            return new MusicModel { SongLink = song.FilePath, SongType = 0 };
         }
 
         public void Local_ClearListBtn_Click(object sender, EventArgs e)
@@ -931,7 +938,7 @@ namespace WPFMusicDownload
         public string GetSongLink(int index)//当歌曲链接为空时
         {
             int bit = 0;
-            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke((Action)(() =>
             {
                 bit = managePage.playBit.SelectedIndex;
             }));
@@ -1173,11 +1180,12 @@ namespace WPFMusicDownload
             }
             else if (status == PlayerStatus.FileNotFound)
             {
+                int missingIndex = player.GetNowPlayIndex;
                 Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    textBlockSongName.Text = "文件 " + MusicPlayList[player.GetNowPlayIndex].SongName + " 不存在";
-                    MusicPlayList.RemoveAt(player.GetNowPlayIndex);
-                    player.Remove(player.GetNowPlayIndex);
+                    textBlockSongName.Text = "文件 " + MusicPlayList[missingIndex].SongName + " 不存在";
+                    MusicPlayList.RemoveAt(missingIndex);
+                    player.Remove(missingIndex);
                     musicPlaydataGrid.Items.Refresh();
                 }));
 
@@ -1248,8 +1256,8 @@ namespace WPFMusicDownload
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            player.Stop();
             SaveApplicationSettings();
+            player.Stop();
             e.Cancel = false;
             Process.GetCurrentProcess().Kill();
         }
@@ -1266,8 +1274,8 @@ namespace WPFMusicDownload
             else if (itemName == "play_ContextMenu_Del")
             {
                 int Select = musicPlaydataGrid.SelectedIndex;
-                player.Remove(Select);
                 if (Select < 0) return;
+                player.Remove(Select);
                 MusicPlayList.RemoveAt(Select);
                 musicPlaydataGrid.Items.Refresh();
             }
@@ -1278,6 +1286,7 @@ namespace WPFMusicDownload
                 if (!MusicPlayList.Contains(song))
                 {
                     MusicPlayList.Add(song);
+                    player.Add(ToMusicModel(song));
                     player.StartPlay(MusicPlayList.Count - 1);
                 }
                 else

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace WPFMusicDownload
+{
+    public partial class AlbumListPage : UserControl
+    {
+        public AlbumListPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

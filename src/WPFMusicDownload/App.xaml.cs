@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WPFMusicDownload
+{
+    public partial class App : Application
+    {
+    }
+}

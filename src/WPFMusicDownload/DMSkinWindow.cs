@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace WPFMusicDownload
+{
+    /// <summary>
+    /// The base class of the app's windows.
+    /// </summary>
+    public class DMSkinWindow : Window
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace WPFMusicDownload
+{
+    public class FButton : Button
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace WPFMusicDownload
+{
+    public partial class LyricPage : UserControl
+    {
+        public LyricPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
