@@ -72,7 +72,7 @@ namespace WPFMusicDownload
                     return ((string)info["imgUrl"]).Replace("{size}", quality == "high" ? "400" : "100");
                 string hash = format == "flac" ? (string)info["extra"]["sqhash"] : quality == "320" ? (string)info["extra"]["320hash"] : id;
                 if (string.IsNullOrEmpty(hash)) return "";
-                return (string)(hash == id ? info : PlayInfo(hash))["url"];
+                return (string)(hash == id ? info : PlayInfo(hash))["url"] ?? "";
             }
             catch (Exception)
             {
