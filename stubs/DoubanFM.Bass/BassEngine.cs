@@ -181,7 +181,7 @@ namespace DoubanFM.Bass
                     opening = false;
                     length = urlLength;
                     if (seekWhenOpen.HasValue)
-                        startPosition = seekWhenOpen.Value > length ? length : seekWhenOpen.Value;
+                        ChannelPosition = seekWhenOpen.Value;
                     seekWhenOpen = null;
                     if (playWhenOpen)
                         clock.Start();
