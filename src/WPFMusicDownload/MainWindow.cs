@@ -201,9 +201,14 @@ namespace WPFMusicDownload
                 return new ObservableCollection<SongResult>();
             }
             BinaryFormatter bf = new BinaryFormatter();
-            ObservableCollection<SongResult> SongList = (ObservableCollection<SongResult>)bf.Deserialize(fs);
-            fs.Close();
-            return SongList;
+            try
+            {
+                return (ObservableCollection<SongResult>)bf.Deserialize(fs);
+            }
+            finally
+            {
+                fs.Close();
+            }
         }
 
         private void LoadApplicationSettings()
@@ -329,7 +334,6 @@ namespace WPFMusicDownload
                     if (MusicPlayList.Contains(s1))
                     {
                         isSame = true;
-                        break;
                     }
                     if(!isSame)
                     {
@@ -474,8 +478,8 @@ namespace WPFMusicDownload
                     HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(imgUrl);
                     req.UserAgent = "Mozilla/6.0 (MSIE 6.0; Windows NT 5.1; Natas.Robot)";
                     req.Timeout = 3000;
-                    WebResponse wr = req.GetResponse();
-
+                using (WebResponse wr = req.GetResponse())
+                {
                     Stream stream = wr.GetResponseStream();
                     if (wr.ContentType.ToLower().StartsWith("image/"))
                     {
@@ -486,9 +490,11 @@ namespace WPFMusicDownload
                         fileName = ToFileName(fileName);
                         using (FileStream file = new FileStream(path + fileName + fileType, FileMode.Create))
                         {
-                            while (offset < length)
+                            // A length of -1 is unknown: read to the end of the stream.
+                            while (length < 0 || offset < length)
                             {
                                 int read = stream.Read(buffer, 0, 1024);
+                                if (read == 0) break;
                                 file.Write(buffer, 0, read);
                                 offset += read;
                             }
@@ -499,6 +505,7 @@ namespace WPFMusicDownload
                         return result;
                     }
                     return "";
+                }
             }
             catch
             {
@@ -532,6 +539,9 @@ namespace WPFMusicDownload
             if (XLInfo.stat == XL.DOWN_TASK_STATUS.TSC_ERROR)
             {
                 song.TBValue = "下载失败";
+                timer.Stop();
+                downloadIndex++;
+                Interlocked.Decrement(ref DownloadThreadNum);
             }else if (XLInfo.stat == XL.DOWN_TASK_STATUS.TSC_DOWNLOAD)
             {
                 song.PBValue = XLInfo.fPercent * 100;
@@ -540,9 +550,9 @@ namespace WPFMusicDownload
             {
                 song.PBValue = XLInfo.fPercent * 100;
                 song.TBValue = "下载完成";
-                downloadIndex++;
-                DownloadThreadNum--;
                 timer.Stop();
+                downloadIndex++;
+                Interlocked.Decrement(ref DownloadThreadNum);
             }
         }
 
@@ -648,10 +658,11 @@ namespace WPFMusicDownload
         public void downloadFile(int index)
         {
             SongResult song = null;
+            // Indexes from SearchList.Count on name the download list's entries.
             if (index < SearchList.Count)
                 song = SearchList[index];
             else
-                song = DownloadList[index];
+                song = DownloadList[index - SearchList.Count];
 
             if (!DownloadList.Contains(song))
             {
@@ -728,12 +739,19 @@ namespace WPFMusicDownload
                         song.PBValue = XLInfo.fPercent * 100;
                         song.TBValue = GetFileSize(XLInfo.nTotalDownload) + "/" + GetFileSize(XLInfo.nTotalSize);
                     }
+                    else
+                    {
+                        // A task that does not start is passed over as failed, as timer_Tick passes over a failed one.
+                        song.TBValue = "下载失败";
+                        downloadIndex++;
+                        continue;
+                    }
                 }
                 else
                 {
                     System.Windows.MessageBox.Show("下载引擎初始化失败");
                 }
-                DownloadThreadNum++;
+                Interlocked.Increment(ref DownloadThreadNum);
             }
 
         }
@@ -952,7 +970,7 @@ namespace WPFMusicDownload
             if (index < 0) return;
             SongResult song= DownloadList[index];
             if (song.PBValue != 100) {
-                downloadFile(index);
+                downloadFile(SearchList.Count + index);
             }
             else
             {
@@ -1129,7 +1147,7 @@ namespace WPFMusicDownload
                     if (music.SongType == 0)//本地音乐的话
                     {
                         string Type = playSong.FilePath.Substring(playSong.FilePath.LastIndexOf(".") + 1, playSong.FilePath.Length - playSong.FilePath.LastIndexOf(".") - 1);
-                        string lrcPath = playSong.FilePath.Replace(Type, "lrc");
+                        string lrcPath = playSong.FilePath.Substring(0, playSong.FilePath.Length - Type.Length) + "lrc";
                         if(File.Exists(lrcPath))
                         {
                             FileStream fs = new FileStream(lrcPath, FileMode.Open);
@@ -1282,6 +1300,7 @@ namespace WPFMusicDownload
             else if (itemName == "local_ContextMenu_Play")
             {
                 int Select = RecentlyMusicDatagrid.SelectedIndex;
+                if (Select < 0) return;
                 SongResult song = RecentlyMusicList[Select];
                 if (!MusicPlayList.Contains(song))
                 {
@@ -1298,6 +1317,7 @@ namespace WPFMusicDownload
             else if (itemName == "local_ContextMenu_Del")
             {
                 int Select = RecentlyMusicDatagrid.SelectedIndex;
+                if (Select < 0) return;
                 RecentlyMusicList.RemoveAt(Select);
             }
             else if (itemName == "local_clear_list")

@@ -185,6 +185,15 @@ namespace WPFMusicDownload.Tests
             Assert.Equal(1, player.GetNowPlayIndex);
             Assert.True(Saw(songs[0], PlayerStatus.LoadDone));
             Assert.Equal(PlayerStatus.Play, player.GetPlayerStatus);
+
+            // With no track left that can play, the player stops instead of going round for ever.
+            player.Clear();
+            player.Add(missing);
+            player.Add(new MusicModel { SongType = 0, SongLink = missing.SongLink + ".2" });
+            Thread start = new Thread(() => player.StartPlay(0)) { IsBackground = true };
+            start.Start();
+            Assert.True(start.Join(5000));
+            Assert.Equal(PlayerStatus.FileNotFound, player.GetPlayerStatus);
         }
 
         [Fact]
@@ -205,7 +214,7 @@ namespace WPFMusicDownload.Tests
         [Fact]
         public void RemoveAndClear()
         {
-            MusicModel[] songs = AddLocal(2, 2, 2);
+            MusicModel[] songs = AddLocal(2, 2, 2, 2);
             player.ChangePlayModel(PlayModel.LoopPlay);
             player.StartPlay(1);
 
@@ -214,6 +223,11 @@ namespace WPFMusicDownload.Tests
             Assert.Equal(0, player.GetNowPlayIndex);
             player.StartPlay(1);
             Assert.True(Saw(songs[2], PlayerStatus.LoadDone));
+            player.Remove(2);
+            Assert.Equal(1, player.GetNowPlayIndex);
+            player.Remove(0);
+            Assert.Equal(0, player.GetNowPlayIndex);
+            Assert.Equal(PlayerStatus.Play, player.GetPlayerStatus);
 
             player.Clear();
             Assert.Equal(PlayerStatus.Stop, player.GetPlayerStatus);

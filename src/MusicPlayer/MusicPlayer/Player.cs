@@ -330,12 +330,15 @@ namespace MusicPlayer.MusicPlayer
         /// <param name="index">需要移除歌曲的下标</param>
         public void Remove(int index)
         {
-            // The index always resets to 0 afterwards, even if the removed item was after the
-            // current one.
+            // Removing the current track stops it and resets the index to 0; removing another
+            // keeps the index on the current track.
             if (index == NowPlayMusicIndex)
                 Stop();
             PlayList.RemoveAt(index);
-            NowPlayMusicIndex = 0;
+            if (index == NowPlayMusicIndex)
+                NowPlayMusicIndex = 0;
+            else if (index < NowPlayMusicIndex)
+                NowPlayMusicIndex--;
         }
 
         /// <summary>
@@ -365,8 +368,10 @@ namespace MusicPlayer.MusicPlayer
                         //等待1S在播放下一首歌曲
                         Thread.Sleep(1000);
                         // Via NextSong, this respects the play mode; in order mode it may stop at
-                        // the list end.
-                        this.NextSong();
+                        // the list end. It goes on only while some track can play, and not in
+                        // single-repeat, which would only try this missing file again.
+                        if (NowPlayModel != PlayModel.SingleCycle && PlayList.Exists(s => s.SongType != 0 || File.Exists(s.SongLink)))
+                            this.NextSong();
                         return false;
                     }
                     bassPlayer.OpenFile(m.SongLink);
