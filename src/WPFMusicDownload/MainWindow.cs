@@ -144,9 +144,9 @@ namespace WPFMusicDownload
             editor.PutInt32("playmodeIndex", playmodeIndex);
             editor.PutInt32("playBitIndex", managePage.playBit.SelectedIndex);
             editor.PutInt32("downloadBitIndex", managePage.downloadBit.SelectedIndex);
-            editor.PutBoolean("qqIsChecked", managePage.isQQMusic.IsChecked==true?((bool)managePage.isQQMusic.IsChecked==true):false);
+            editor.PutBoolean("qqIsChecked", managePage.isQQMusic.IsChecked == true);
             editor.PutString("downloadPath",managePage.downloadPath.Text);
-            editor.PutBoolean("saveLrc",managePage.CheckBoxSaveLrc.IsChecked== true ? ((bool)managePage.CheckBoxSaveLrc.IsChecked == true) : false);
+            editor.PutBoolean("saveLrc",managePage.CheckBoxSaveLrc.IsChecked == true);
 
             editor.PutBoolean("breakOrMinWindow", breakOrMinWindow);
            
@@ -181,7 +181,7 @@ namespace WPFMusicDownload
             saveFileDialog.FileName = fileName;
             saveFileDialog.RestoreDirectory = true;
             saveFileDialog.FilterIndex = 1;
-            FileStream fs = new FileStream(string.Format("{0}", saveFileDialog.FileName), FileMode.Create);
+            FileStream fs = new FileStream(saveFileDialog.FileName, FileMode.Create);
             BinaryFormatter bf = new BinaryFormatter();
             bf.Serialize(fs, list);
             fs.Close();
@@ -194,7 +194,7 @@ namespace WPFMusicDownload
             oFile.FileName = fileName;
             oFile.RestoreDirectory = true;
             oFile.FilterIndex = 1;
-            FileStream fs = new FileStream(string.Format("{0}", oFile.FileName), FileMode.Open);
+            FileStream fs = new FileStream(oFile.FileName, FileMode.Open);
             if (fs.Length < 1)
             {
                 fs.Close();
@@ -252,7 +252,7 @@ namespace WPFMusicDownload
 
                 managePage.playBit.SelectedIndex=preferences.GetInt32("playBitIndex",managePage.playBit.SelectedIndex);
                 managePage.downloadBit.SelectedIndex=preferences.GetInt32("downloadBitIndex", managePage.downloadBit.SelectedIndex);
-                bool qqIsCheck = preferences.GetBoolean("qqIsChecked", managePage.isQQMusic.IsChecked == true ? ((bool)managePage.isQQMusic.IsChecked == true) : false);
+                bool qqIsCheck = preferences.GetBoolean("qqIsChecked", managePage.isQQMusic.IsChecked == true);
                 if (qqIsCheck) managePage.isQQMusic.IsChecked = true;
                 else managePage.isKgMusic.IsChecked = true;
                 if(preferences.GetBoolean("saveLrc",true)) managePage.CheckBoxSaveLrc.IsChecked = true;
@@ -461,11 +461,10 @@ namespace WPFMusicDownload
         {
             try
             {
-                String FileName = imgUrl.ToString().Substring(imgUrl.ToString().LastIndexOf("/") + 1);
+                String FileName = imgUrl.Substring(imgUrl.LastIndexOf("/") + 1);
                 String type = ".jpg";
                 String[] types = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
-                String fileType = imgUrl.ToString().Substring(imgUrl.ToString().LastIndexOf("."));
-                string result = "";
+                String fileType = imgUrl.Substring(imgUrl.LastIndexOf("."));
                 foreach (String item in types)
                 {
                     if (fileType.ToLower().Equals(item))
@@ -501,8 +500,7 @@ namespace WPFMusicDownload
                         }
                         stream.Close();
                         wr.Close();
-                        result = fileName + fileType;
-                        return result;
+                        return fileName + fileType;
                     }
                     return "";
                 }
@@ -535,7 +533,7 @@ namespace WPFMusicDownload
         private void timer_Tick(object sender, EventArgs e)
         {
             SongResult song = DownloadList[downloadIndex];
-            Boolean result=XL.XL_QueryTaskInfoEx(song.Sequence, XLInfo);
+            XL.XL_QueryTaskInfoEx(song.Sequence, XLInfo);
             if (XLInfo.stat == XL.DOWN_TASK_STATUS.TSC_ERROR)
             {
                 song.TBValue = "下载失败";
@@ -575,7 +573,7 @@ namespace WPFMusicDownload
             SearchAlbumList.Clear();
             object[] arr = new object[2];
             arr[0] = key;
-            arr[1] = managePage.isQQMusic.IsChecked == true ? (bool)managePage.isQQMusic.IsChecked == true : false;
+            arr[1] = managePage.isQQMusic.IsChecked == true;
             if (searchSong.IsChecked == true)
             {
                 searchTabItem.IsSelected = true;
@@ -689,7 +687,7 @@ namespace WPFMusicDownload
             SongResult song=null;
             Application.Current.Dispatcher.Invoke((Action)(() =>
             {
-                isSaveLrc = managePage.CheckBoxSaveLrc.IsChecked == true ? ((bool)managePage.CheckBoxSaveLrc.IsChecked == true) : false;
+                isSaveLrc = managePage.CheckBoxSaveLrc.IsChecked == true;
                 bit = managePage.downloadBit.SelectedIndex;
                 savePath = managePage.downloadPath.Text;
             }));
@@ -735,7 +733,7 @@ namespace WPFMusicDownload
                     if (success)
                     {
                         timer.Start();
-                        var result=XL.XL_QueryTaskInfoEx(song.Sequence, XLInfo);
+                        XL.XL_QueryTaskInfoEx(song.Sequence, XLInfo);
                         song.PBValue = XLInfo.fPercent * 100;
                         song.TBValue = GetFileSize(XLInfo.nTotalDownload) + "/" + GetFileSize(XLInfo.nTotalSize);
                     }
@@ -816,7 +814,7 @@ namespace WPFMusicDownload
             SearchList.Clear();
             object[] arr = new object[2];
             arr[0] = index;
-            arr[1] = managePage.isQQMusic.IsChecked == true ? (bool)managePage.isQQMusic.IsChecked == true : false;
+            arr[1] = managePage.isQQMusic.IsChecked == true;
             Thread thread = new Thread(new ParameterizedThreadStart(loadAlbumList));
             thread.Start(arr);
             searchTabItem.IsSelected = true;
@@ -1182,7 +1180,7 @@ namespace WPFMusicDownload
                 SongResult playSong = MusicPlayList[player.GetNowPlayIndex];
                 Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    if (playBtn.UriBackImage.ToString().IndexOf("Pause") < 0)
+                    if (playBtn.UriBackImage.IndexOf("Pause") < 0)
                         playBtn.UriBackImage = @"pack://application:,,,/WPFMusicDownload;component/Images/button/Pause.png";
 
                     textBlockTrackBar.Text = LengthFormat(music.Schedule / 1000) + "/" + playSong.LengthFormat;
@@ -1247,7 +1245,6 @@ namespace WPFMusicDownload
             {
                 playmodeIndex = 0;
             }
-            string UriBackImage = playType.BackImage.ToString();
             playType.UriBackImage = playmodeListsPath[playmodeIndex];
             player.ChangePlayModel((PlayModel)playmodeIndex);
         }

@@ -140,9 +140,7 @@ namespace MusicPlayer.MusicPlayer
             //产生0到播放列表长度之间的数
             Random r = new Random(Guid.NewGuid().GetHashCode());
             // Returns 0 on an empty list and may pick the current track again.
-            int tagValue = r.Next(PlayList.Count);
-
-            return tagValue;
+            return r.Next(PlayList.Count);
         }
 
         /// <summary>
@@ -308,7 +306,7 @@ namespace MusicPlayer.MusicPlayer
             m.Schedule = 0;
             NowPlayerStatus = PlayerStatus.Stop;
             // Status is set to Stop even when the engine was not playing.
-            if ((bassPlayer.IsPlaying))
+            if (bassPlayer.IsPlaying)
             {
                 bassPlayer.Stop();
             }
