@@ -72,7 +72,7 @@ namespace WPFMusicDownload
             searchSongListPage.listBox1.SelectionChanged += listBox1_SelectionChanged;
 
             searchListPage.Search_PlayAll_Btn.Click += Search_PlayAll_Btn_Click;
-            searchListPage.Search_DownloadAll_Btn.Click += Search_Search_DownloadAll_Btn_Click;
+            searchListPage.Search_DownloadAll_Btn.Click += Search_DownloadAll_Btn_Click;
 
             playListPage.PlayAllBtn.Click += PlayAllBtn_Click;
             playListPage.AddPlayListBtn.Click += AddPlayListBtn_Click;
@@ -362,7 +362,7 @@ namespace WPFMusicDownload
 
         
         
-        internal class FFile
+        internal class SkinFile
         {
             public string File { get; set; }
             public string Name { get; set; }
@@ -860,10 +860,10 @@ namespace WPFMusicDownload
                 List<string> allFiles = new List<string>();
                 allFiles.AddRange(jpgFiles);
                 allFiles.AddRange(pngFiles);
-                List<FFile> files = new List<FFile>();
+                List<SkinFile> files = new List<SkinFile>();
                 foreach (var file in allFiles)
                 {
-                    files.Add(new FFile
+                    files.Add(new SkinFile
                     {
                         File = file,
                         Name = Path.GetFileName(file)
@@ -877,7 +877,7 @@ namespace WPFMusicDownload
         {
             timgViewer.Visibility = Visibility.Collapsed;
 
-            var url = (FFile)timgViewer.SelectedItem;
+            var url = (SkinFile)timgViewer.SelectedItem;
             if (url == null) return;
             Uri uri1 = new Uri(url.File, UriKind.Relative);
             ImageBrush brush = new ImageBrush();
@@ -1038,7 +1038,7 @@ namespace WPFMusicDownload
             player.StartPlay(index);
         }
 
-        public void Search_Search_DownloadAll_Btn_Click(object sender, EventArgs e)
+        public void Search_DownloadAll_Btn_Click(object sender, EventArgs e)
         {
             
             Thread thread = new Thread(() => {
@@ -1069,16 +1069,16 @@ namespace WPFMusicDownload
         }
 
         #region  字幕
-        private void idSlider_DragStarted(object sender, DragStartedEventArgs e)
+        private void musicSlider_DragStarted(object sender, DragStartedEventArgs e)
         {
             player.Pause();
         }
-        private void idSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void musicSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
 
         }
 
-        private void idSlider_DragCompleted(object sender, DragCompletedEventArgs e)
+        private void musicSlider_DragCompleted(object sender, DragCompletedEventArgs e)
         {
             player.ChangePlayPosition(musicSlider.Value);
         }
