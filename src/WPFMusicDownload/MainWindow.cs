@@ -499,7 +499,6 @@ namespace WPFMusicDownload
                             }
                         }
                         stream.Close();
-                        wr.Close();
                         return fileName + fileType;
                     }
                     return "";
